@@ -115,14 +115,16 @@ namespace Legacy {
 
                         DateTime now = DateTime.Now;
 
-                        // Events are throttled to at most one per 50 ms; the final chunk is
-                        // reported only if it crosses that mark, so the last event may show fewer
-                        // bytes than total.
+                        // Events are throttled to at most one per 50 ms; what is read after the
+                        // last event is reported once the loop ends.
                         if (now.Subtract(last).TotalMilliseconds >= 50) {
                             OnDownloaded?.Invoke(this, new OSSTransferEventArgs(currentBytes, total, deltaBytes, path));
                             deltaBytes = 0;
                             last = now;
                         }
+                    }
+                    if (deltaBytes > 0) {
+                        OnDownloaded?.Invoke(this, new OSSTransferEventArgs(currentBytes, total, deltaBytes, path));
                     }
 
                     // Rewind the buffer before copying or decompressing it into the file.
@@ -192,6 +194,9 @@ namespace Legacy {
                         deltaBytes = 0;
                         last = now;
                     }
+                }
+                if (deltaBytes > 0) {
+                    OnDownloaded?.Invoke(this, new OSSTransferEventArgs(currentBytes, total, deltaBytes, path));
                 }
 
                 ms.Position = 0;
