@@ -249,7 +249,7 @@ namespace LegacyCommunityClient.Controls
 
             updaterProgressText.Content = "获取编码表...";
             AppendStatusMessage("尝试获取主编码表", StatusMessageType.INFO);
-            if (!await _OSS.DownloadAsync($"{remote_root}/{lpt_file_name}", update_dir + "/" + lpt_file_name))
+            if (!await _OSS.DownloadAsync($"{remote_root}/{lpt_file_name}", update_dir + "/" + lpt_file_name, false))
             {
                 AppendStatusMessage("无法获取主编码表，更新终止", StatusMessageType.BAD);
                 ResetUpdateState();
@@ -271,7 +271,7 @@ namespace LegacyCommunityClient.Controls
                         AppendStatusMessage($"忽略路径超出客户端目录的条目[{entry_remote.Key}]", StatusMessageType.WARNING);
                         continue;
                     }
-                    if(await _OSS.DownloadAsync($"{remote_root}/{entry_remote.Key}/{lpt_file_name}", update_dir + "/" + entry_remote.Key + "/" + lpt_file_name))
+                    if(await _OSS.DownloadAsync($"{remote_root}/{entry_remote.Key}/{lpt_file_name}", update_dir + "/" + entry_remote.Key + "/" + lpt_file_name, false))
                     {
                         string patch_lpt_text = File.ReadAllText(update_dir + "/" + entry_remote.Key + "/" + lpt_file_name);
                         var patch_lpt = Updater.ParsePatchTable(patch_lpt_text);
@@ -467,7 +467,7 @@ namespace LegacyCommunityClient.Controls
             AppendStatusMessage("以下文件已解压至Fonts目录下（未覆盖已有文件）：Legacy.ttf, ARIALN.ttf, FRIZQT__.ttf, ZYHei.ttf, ZYKai.ttf, ZYKai_C.ttf, ZYKai_T.ttf。", StatusMessageType.GOOD);
 
             // 调整客户端版本号
-            using (var fs = File.OpenWrite(client_dir + "\\Wow.exe"))
+            using (var fs = File.Open(client_dir + "\\Wow.exe", FileMode.OpenOrCreate, FileAccess.ReadWrite))
             {
                 Updater.UpdateClientVersion(fs, verHigh, verMid, verLow, ServerBuild);
             }
