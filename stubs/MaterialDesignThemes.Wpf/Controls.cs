@@ -32,21 +32,23 @@ namespace MaterialDesignThemes.Wpf
     }
 
     /// <summary>
-    /// Shows the name of its kind as text, in its Foreground.
+    /// Shows the name of its kind as text, in its Foreground, scaled to fit its size.
     /// </summary>
-    public class PackIcon : TextBlock
+    public class PackIcon : ContentControl
     {
+        private readonly TextBlock _Text = new TextBlock();
         private PackIconKind _Kind;
 
         public PackIcon()
         {
-            Text = _Kind.ToString();
+            Content = new Viewbox { Child = _Text };
+            Kind = _Kind;
         }
 
         public PackIconKind Kind
         {
             get { return _Kind; }
-            set { _Kind = value; Text = value.ToString(); }
+            set { _Kind = value; _Text.Text = value.ToString(); }
         }
     }
 
