@@ -76,10 +76,10 @@ namespace LegacyCommunityClient.Utilities
         /// </summary>
         public static void UpdateClientVersion(Stream stream, UInt16 verHigh, UInt16 verMid, UInt16 verLow, UInt16 build)
         {
-            var content = new MemoryStream();
+            byte[] data = new byte[stream.Length];
             stream.Position = 0;
-            stream.CopyTo(content);
-            int at = FindFixedFileInfo(content.ToArray());
+            stream.ReadExactly(data);
+            int at = FindFixedFileInfo(data);
             if (at < 0)
             {
                 return;
