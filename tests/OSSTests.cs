@@ -71,6 +71,9 @@ namespace Legacy.Tests {
             sum = 0;
             Assert.True(await _OSS.DownloadAsync2("repo/b.bin", Path.Combine(_Root, "b2.out"), false));
             Assert.Equal(data.Length, sum);
+
+            // The fetched object is released, so the same object can be written again.
+            _OSS.Upload(LocalFile("b.bin", data), "repo/b.bin", false);
         }
 
         [Fact]

@@ -159,11 +159,10 @@ namespace Legacy {
         }
 
         /// <summary>
-        /// Skips the existence check, so a missing object throws instead of returning false, and
-        /// the object is not disposed here.
+        /// Skips the existence check, so a missing object throws instead of returning false.
         /// </summary>
         public async Task<bool> DownloadAsync2(string path, string dest, bool decompress) {
-            OssObject obj = await Task<OssObject>.Factory.FromAsync(
+            using OssObject obj = await Task<OssObject>.Factory.FromAsync(
                 (callback, state) => _Client.BeginGetObject(_Bucket, path, callback, state),
                 _Client.EndGetObject,
                 null);
