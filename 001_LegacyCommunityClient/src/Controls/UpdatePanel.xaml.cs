@@ -177,7 +177,7 @@ namespace LegacyCommunityClient.Controls
 
         // ---- 更新按钮 ---------------------------------------------
 
-        private void Play_Click(object sender, RoutedEventArgs e)
+        private async void Play_Click(object sender, RoutedEventArgs e)
         {
             if(Updating)
             {
@@ -186,7 +186,16 @@ namespace LegacyCommunityClient.Controls
 
             if(!ClientUpdated)
             {
-                UpdateClient();
+                try
+                {
+                    await UpdateClient();
+                }
+                catch (Exception ex)
+                {
+                    AppendStatusMessage($"更新失败：{ex.Message}", StatusMessageType.BAD);
+                    ResetUpdateState();
+                    updaterProgressText.Content = "更新失败，请通过调试窗口了解详细信息。";
+                }
             }
             else
             {
@@ -194,7 +203,7 @@ namespace LegacyCommunityClient.Controls
             }
         }
 
-        private async void UpdateClient()
+        private async Task UpdateClient()
         {
             var realm = realmlist.SelectedItem as RealmList;
             if (realm == null) return;  // 可以更改这句，用于自动启用的情况
@@ -326,7 +335,10 @@ namespace LegacyCommunityClient.Controls
             // 先更新补丁档案本体
             foreach (var archive in archive_update)
             {
-                await _OSS.DownloadAsync($"{remote_root}/{archive.Key}", $"{client_dir}/{archive.Key}", archive.Value.Compressed);
+                if (!await _OSS.DownloadAsync($"{remote_root}/{archive.Key}", $"{client_dir}/{archive.Key}", archive.Value.Compressed))
+                {
+                    throw new FileNotFoundException($"无法获取基础文档[{archive.Key}]");
+                }
             }
             _OSS.OnDownloaded -= archive_progress;
 
@@ -411,7 +423,7 @@ namespace LegacyCommunityClient.Controls
                 else
                 {
                     AppendStatusMessage($"安装补丁档案{patch_update.Key}，共{patch_update.Value.Count}项待更新", StatusMessageType.INFO);
-                    var patch_archive = new MpqLib.MpqArchive(client_dir + "\\" + patch_update.Key, FileAccess.ReadWrite);
+                    using var patch_archive = new MpqLib.MpqArchive(client_dir + "\\" + patch_update.Key, FileAccess.ReadWrite);
                     foreach (var file_remote in patch_update.Value)
                     {
                         if (!IsPathInside(update_dir, file_remote.Key))
@@ -420,7 +432,10 @@ namespace LegacyCommunityClient.Controls
                             continue;
                         }
                         string dest = update_dir + "/" + file_remote.Key;
-                        await _OSS.DownloadAsync($"{remote_root}/{file_remote.Key}", dest, file_remote.Value.Compressed);
+                        if (!await _OSS.DownloadAsync($"{remote_root}/{file_remote.Key}", dest, file_remote.Value.Compressed))
+                        {
+                            throw new FileNotFoundException($"无法获取更新文档[{file_remote.Key}]");
+                        }
                         await patch_archive.AddFileFromDiskExAsync(dest, file_remote.Key);
                     }
                     // 推入编码表
