@@ -156,7 +156,9 @@ namespace LegacyCommunityClient.Controls
             if (realmlist.SelectedItem is RealmList realm)
             {
                 string path = $"updates/{realm.Id}/build";
+                play.IsEnabled = false;     // 获取更新版本前不可开始更新
                 string result = await _OSS.DownloadTextAsync(path);
+                play.IsEnabled = true;
                 if (result == string.Empty)
                 {
                     updateBuildStatus.Content = "更新版本：[无法获取]";
