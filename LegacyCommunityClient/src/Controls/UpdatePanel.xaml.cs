@@ -425,7 +425,7 @@ namespace LegacyCommunityClient.Controls
                 else
                 {
                     AppendStatusMessage($"安装补丁档案{patch_update.Key}，共{patch_update.Value.Count}项待更新", StatusMessageType.INFO);
-                    using var patch_archive = new MpqLib.MpqArchive(client_dir + "\\" + patch_update.Key, FileAccess.ReadWrite);
+                    using var patch_archive = new MpqArchive(client_dir + "\\" + patch_update.Key, FileAccess.ReadWrite);
                     foreach (var file_remote in patch_update.Value)
                     {
                         if (!IsPathInside(update_dir, file_remote.Key))

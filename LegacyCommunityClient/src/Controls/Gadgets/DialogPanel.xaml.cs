@@ -17,7 +17,7 @@ namespace LegacyCommunityClient.Controls.Gadgets
         /// Replaces the whole document. A null or empty closeText leaves the button caption as it
         /// was, so a caption set earlier stays.
         /// </summary>
-        public void SetContent(System.Windows.Documents.FlowDocument doc, string closeText = "")
+        public void SetContent(FlowDocument doc, string closeText = "")
         {
             text.Document = doc;
             if (!string.IsNullOrEmpty(closeText))

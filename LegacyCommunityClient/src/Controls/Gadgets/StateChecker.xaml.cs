@@ -35,12 +35,12 @@ namespace LegacyCommunityClient.Controls.Gadgets
             progress.Visibility = System.Windows.Visibility.Hidden;
             if (succeeded)
             {
-                icon.Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 255, 0));
+                icon.Foreground = new SolidColorBrush(Colors.Lime);
                 icon.Kind = PackIconKind.Check;
             }
             else
             {
-                icon.Foreground = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
+                icon.Foreground = new SolidColorBrush(Colors.Red);
                 icon.Kind = PackIconKind.Close;
             }
         }
